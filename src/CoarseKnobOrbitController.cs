@@ -39,7 +39,7 @@ public class CoarseKnobOrbitController : MonoBehaviour, IPointerClickHandler
     public CoarseOrbitGroup[] extraOrbits;
 
     [Header("可选：进入粗调时自动关闭细调")]
-    public FineKnobOrbitController fineController;
+    public SimpleFineKnobController fineController;
 
     [Header("显示与高亮")]
     public Renderer knobRenderer;

@@ -164,7 +164,7 @@ public class ModePanelUI : MonoBehaviour
 
         if (scoreManager != null)
         {
-            ExamResult result = scoreManager.Evaluate();
+            ScoreReport result = scoreManager.Evaluate();
             score = result.totalScore;
         }
 
