@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Example
+{
+    internal static class HomeScene
+    {
+        public static void Build()
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace Example
+{
+    internal static class InnovationScene
+    {
+        public static void Build()
+        {
+        }
+    }
+}
