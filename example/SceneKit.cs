@@ -1,6 +1,7 @@
 // Builders for what a scene file holds: plain nodes, blank cubes with box colliders for what is
 // clicked or moved, cameras, and UI widgets under an overlay canvas (1920 × 1080, so a widget's
 // world position is its place on screen). Art is a blank placeholder.
+using System.Reflection;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -97,6 +98,12 @@ namespace Example
             field.placeholder = Label(name + "提示", image.transform, "", Vector2.zero);
             return field;
         }
+
+        /// <summary>
+        /// Sets a private [SerializeField] field, as loading the scene file does.
+        /// </summary>
+        public static void SetField(object target, string fieldName, object value) =>
+            target.GetType().GetField(fieldName, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
 
         public static Slider Slider(string name, Transform parent, Vector2 position, float min, float max, float value)
         {
