@@ -32,6 +32,7 @@ namespace UnityEngine
         private static readonly Dictionary<int, int> heldButtons = new Dictionary<int, int>();
         private static readonly HashSet<int> freshButtons = new HashSet<int>();
         private static readonly Dictionary<(Type, string), MethodInfo> messageCache = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly Dictionary<System.Type, int> executionOrders = new Dictionary<System.Type, int>();
         private static readonly Scene keptScene = new Scene { handle = -1, sceneName = "DontDestroyOnLoad", index = -1 };
         private static Scene activeScene;
         private static int nextSceneHandle = 1;
@@ -379,8 +380,19 @@ namespace UnityEngine
         private static List<MonoBehaviour> Behaviours(Func<GameObject, bool> filter) =>
             objects.Where(g => !g.destroyed && filter(g))
                 .SelectMany(g => g.components.OfType<MonoBehaviour>())
-                .OrderBy(mb => mb.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0)
+                .OrderBy(ExecutionOrder)
                 .ToList();
+
+        private static int ExecutionOrder(MonoBehaviour mb)
+        {
+            System.Type type = mb.GetType();
+            if (!executionOrders.TryGetValue(type, out int order))
+            {
+                order = type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+                executionOrders[type] = order;
+            }
+            return order;
+        }
 
         internal static void OnComponentAdded(Component component)
         {

@@ -78,7 +78,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Slider : Selectable
+    public class Slider : Selectable, IPointerDownHandler, IDragHandler
     {
         public class SliderEvent : UnityEvent<float> { }
 
@@ -101,6 +101,19 @@ namespace UnityEngine.UI
                 sliderValue = clamped;
                 onValueChanged.Invoke(clamped);
             }
+        }
+
+        public void OnPointerDown(PointerEventData eventData) => SetFromPointer(eventData);
+        public void OnDrag(PointerEventData eventData) => SetFromPointer(eventData);
+
+        /// <summary>
+        /// A horizontal slider: the pointer's place across the rect sets the value.
+        /// </summary>
+        private void SetFromPointer(PointerEventData eventData)
+        {
+            if (!IsInteractable() || !(transform is RectTransform rect)) return;
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(rect, eventData.position, eventData.pressEventCamera, out Vector2 local);
+            value = Mathf.Lerp(minValue, maxValue, Mathf.InverseLerp(rect.rect.x, rect.rect.x + rect.rect.width, local.x));
         }
     }
 
