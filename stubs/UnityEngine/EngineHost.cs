@@ -275,6 +275,19 @@ namespace UnityEngine
         }
 
         /// <summary>
+        /// Picks the option at index in the object's TMP_Dropdown, as clicking it in the opened
+        /// list does.
+        /// </summary>
+        public static void Choose(GameObject target, int index)
+        {
+            frameActions.Add(() =>
+            {
+                TMP_Dropdown dropdown = target.GetComponent<TMP_Dropdown>();
+                if (dropdown != null && dropdown.isActiveAndEnabled && dropdown.interactable) dropdown.value = index;
+            });
+        }
+
+        /// <summary>
         /// Enter in the object's TMP_InputField: the key is down for one frame while the field
         /// sends onSubmit and onEndEdit.
         /// </summary>

@@ -2,6 +2,7 @@
 // (UnityEngine.Video). Widgets keep their state and send their events; layout, fonts and drawing
 // are plain values.
 using System;
+using System.Collections.Generic;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -297,7 +298,31 @@ namespace TMPro
 
     public class TMP_Dropdown : Selectable
     {
-        public int value { get; set; }
+        public class OptionData
+        {
+            public OptionData(string text) { this.text = text; }
+
+            public string text { get; set; }
+        }
+
+        private int dropdownValue;
+
+        public List<OptionData> options { get; set; } = new List<OptionData>();
+        public Graphic placeholder { get; set; }
+
+        /// <summary>
+        /// Clamped to the options, down to -1 (nothing chosen) only with a placeholder; ignored
+        /// while there are no options, as in the player.
+        /// </summary>
+        public int value
+        {
+            get => dropdownValue;
+            set
+            {
+                if (options.Count == 0) return;
+                dropdownValue = Mathf.Clamp(value, placeholder != null ? -1 : 0, options.Count - 1);
+            }
+        }
     }
 }
 
