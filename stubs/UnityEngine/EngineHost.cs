@@ -121,6 +121,9 @@ namespace UnityEngine
                 Time.time += Time.deltaTime;
                 ApplyHeldInput();
 
+                // Pending Start calls come first: the input reaches the UI in the EventSystem's
+                // update, after the objects of a scene loaded last frame have started.
+                StartPass();
                 List<Action> actions = frameActions.ToList();
                 frameActions.Clear();
                 foreach (Action action in actions) Guard(action);
