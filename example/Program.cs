@@ -17,7 +17,7 @@ namespace Example
         private const string Help =
             "commands: load <scene> | click <object> | press <object> | type <object> <text> | enter <object>\n" +
             "          axis <axis name> <value> [frames] | key <KeyCode> [frames] | mouse <button> [frames]\n" +
-            "          drag <object> <dx> <dy> | frames <n> | show <object> | save <object> <file.png> | quit";
+            "          drag <object> <dx> <dy> | choose <object> <index> | frames <n> | show <object> | save <object> <file.png> | quit";
 
         public static void Main()
         {
@@ -84,6 +84,10 @@ namespace Example
                     break;
                 case "drag":
                     EngineHost.Drag(Find(words[1]), Number(words[2]), Number(words[3]));
+                    RunFrames(1);
+                    break;
+                case "choose":
+                    EngineHost.Choose(Find(words[1]), int.Parse(words[2]));
                     RunFrames(1);
                     break;
                 case "frames":
