@@ -122,6 +122,9 @@ namespace UnityEngine
                 Time.time += Time.deltaTime;
                 ApplyHeldInput();
 
+                // Pending Start calls come first: the input reaches the UI in the EventSystem's
+                // update, after the objects of a scene loaded last frame have started.
+                StartPass();
                 List<Action> actions = frameActions.ToList();
                 frameActions.Clear();
                 foreach (Action action in actions) Guard(action);
@@ -272,6 +275,19 @@ namespace UnityEngine
             {
                 TMP_InputField field = target.GetComponent<TMP_InputField>();
                 if (field != null && field.isActiveAndEnabled && field.interactable && !field.readOnly) field.text = text;
+            });
+        }
+
+        /// <summary>
+        /// Picks the option at index in the object's TMP_Dropdown, as clicking it in the opened
+        /// list does.
+        /// </summary>
+        public static void Choose(GameObject target, int index)
+        {
+            frameActions.Add(() =>
+            {
+                TMP_Dropdown dropdown = target.GetComponent<TMP_Dropdown>();
+                if (dropdown != null && dropdown.isActiveAndEnabled && dropdown.interactable) dropdown.value = index;
             });
         }
 
