@@ -32,6 +32,7 @@ namespace UnityEngine
         private static readonly Dictionary<int, int> heldButtons = new Dictionary<int, int>();
         private static readonly HashSet<int> freshButtons = new HashSet<int>();
         private static readonly Dictionary<(Type, string), MethodInfo> messageCache = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly Dictionary<System.Type, int> executionOrders = new Dictionary<System.Type, int>();
         private static readonly Scene keptScene = new Scene { handle = -1, sceneName = "DontDestroyOnLoad", index = -1 };
         private static Scene activeScene;
         private static int nextSceneHandle = 1;
@@ -121,6 +122,9 @@ namespace UnityEngine
                 Time.time += Time.deltaTime;
                 ApplyHeldInput();
 
+                // Pending Start calls come first: the input reaches the UI in the EventSystem's
+                // update, after the objects of a scene loaded last frame have started.
+                StartPass();
                 List<Action> actions = frameActions.ToList();
                 frameActions.Clear();
                 foreach (Action action in actions) Guard(action);
@@ -275,6 +279,19 @@ namespace UnityEngine
         }
 
         /// <summary>
+        /// Picks the option at index in the object's TMP_Dropdown, as clicking it in the opened
+        /// list does.
+        /// </summary>
+        public static void Choose(GameObject target, int index)
+        {
+            frameActions.Add(() =>
+            {
+                TMP_Dropdown dropdown = target.GetComponent<TMP_Dropdown>();
+                if (dropdown != null && dropdown.isActiveAndEnabled && dropdown.interactable) dropdown.value = index;
+            });
+        }
+
+        /// <summary>
         /// Enter in the object's TMP_InputField: the key is down for one frame while the field
         /// sends onSubmit and onEndEdit.
         /// </summary>
@@ -379,8 +396,19 @@ namespace UnityEngine
         private static List<MonoBehaviour> Behaviours(Func<GameObject, bool> filter) =>
             objects.Where(g => !g.destroyed && filter(g))
                 .SelectMany(g => g.components.OfType<MonoBehaviour>())
-                .OrderBy(mb => mb.GetType().GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0)
+                .OrderBy(ExecutionOrder)
                 .ToList();
+
+        private static int ExecutionOrder(MonoBehaviour mb)
+        {
+            System.Type type = mb.GetType();
+            if (!executionOrders.TryGetValue(type, out int order))
+            {
+                order = type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0;
+                executionOrders[type] = order;
+            }
+            return order;
+        }
 
         internal static void OnComponentAdded(Component component)
         {

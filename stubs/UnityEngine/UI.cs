@@ -2,6 +2,7 @@
 // (UnityEngine.Video). Widgets keep their state and send their events; layout, fonts and drawing
 // are plain values.
 using System;
+using System.Collections.Generic;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -78,7 +79,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Slider : Selectable
+    public class Slider : Selectable, IPointerDownHandler, IDragHandler
     {
         public class SliderEvent : UnityEvent<float> { }
 
@@ -101,6 +102,19 @@ namespace UnityEngine.UI
                 sliderValue = clamped;
                 onValueChanged.Invoke(clamped);
             }
+        }
+
+        public void OnPointerDown(PointerEventData eventData) => SetFromPointer(eventData);
+        public void OnDrag(PointerEventData eventData) => SetFromPointer(eventData);
+
+        /// <summary>
+        /// A horizontal slider: the pointer's place across the rect sets the value.
+        /// </summary>
+        private void SetFromPointer(PointerEventData eventData)
+        {
+            if (!IsInteractable() || !(transform is RectTransform rect)) return;
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(rect, eventData.position, eventData.pressEventCamera, out Vector2 local);
+            value = Mathf.Lerp(minValue, maxValue, Mathf.InverseLerp(rect.rect.x, rect.rect.x + rect.rect.width, local.x));
         }
     }
 
@@ -297,7 +311,31 @@ namespace TMPro
 
     public class TMP_Dropdown : Selectable
     {
-        public int value { get; set; }
+        public class OptionData
+        {
+            public OptionData(string text) { this.text = text; }
+
+            public string text { get; set; }
+        }
+
+        private int dropdownValue;
+
+        public List<OptionData> options { get; set; } = new List<OptionData>();
+        public Graphic placeholder { get; set; }
+
+        /// <summary>
+        /// Clamped to the options, down to -1 (nothing chosen) only with a placeholder; ignored
+        /// while there are no options, as in the player.
+        /// </summary>
+        public int value
+        {
+            get => dropdownValue;
+            set
+            {
+                if (options.Count == 0) return;
+                dropdownValue = Mathf.Clamp(value, placeholder != null ? -1 : 0, options.Count - 1);
+            }
+        }
     }
 }
 
