@@ -133,13 +133,14 @@ namespace Example
         }
 
         /// <summary>
-        /// Objects go by their GameObject names; an active one wins over an inactive namesake.
+        /// Objects go by their GameObject names; an active one wins over an inactive namesake, and the
+        /// newest of active namesakes wins (e.g. the latest of the chat bubbles a script creates).
         /// </summary>
         private static GameObject Find(string name)
         {
             GameObject[] named = Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.name == name).ToArray();
             if (named.Length == 0) throw new ArgumentException("no object named " + name);
-            return named.FirstOrDefault(g => g.activeInHierarchy) ?? named[0];
+            return named.LastOrDefault(g => g.activeInHierarchy) ?? named[0];
         }
 
         private static void Show(GameObject target)
