@@ -60,6 +60,12 @@ namespace Lab.Tests
             EngineHost.Step();
         }
 
+        /// <summary>
+        /// The assistant's message bubbles, oldest first.
+        /// </summary>
+        private static string[] Bubbles() =>
+            Object.FindObjectsOfType<TMP_Text>(false).Where(t => t.name == "BubbleText").Select(t => t.text).ToArray();
+
         private static Color CentrePixel()
         {
             Texture2D texture = Lab.Get<Image>("干涉条纹").sprite.texture;
@@ -449,6 +455,39 @@ namespace Lab.Tests
             Load(WorkMode.Exam);
             Assert.Equal("考试模式", Text("模式"));
             Assert.Equal("10:00", Text("倒计时"));
+        }
+
+        [Fact]
+        public void AssistantAnswersTypedAndQuickQuestionsAndExplainsAnEmptyQuestionOrAMissingBackend()
+        {
+            Load();
+            Assert.StartsWith("<b>AI助教</b>\n你好", Assert.Single(Bubbles()));
+            Lab.Press("发送");
+            Assert.Equal("<b>系统</b>\n请先输入问题。", Bubbles().Last());
+
+            using (CentralServer.Backend.Start())
+            {
+                Type("提问框", "如何消除空程差?");
+                Enter("提问框");
+                Assert.Equal("", Text("提问框"));
+                Assert.Equal("<b>AI助教</b>\n正在思考中...", Bubbles().Last());
+                Assert.False(Lab.Get<Button>("发送").interactable);
+                Lab.StepUntil(() => Bubbles().Last().Contains("收到问题"));
+                Assert.StartsWith("<b>AI助教</b>\n（后端替身）收到问题：如何消除空程差?", Bubbles().Last());
+                Assert.Equal("<b>学生</b>\n如何消除空程差?", Bubbles()[Bubbles().Length - 2]);
+                Assert.True(Lab.Get<Button>("发送").interactable);
+
+                Lab.Press("快捷问题3");
+                Lab.StepUntil(() => Bubbles().Last().Contains("收到问题：波长如何计算?"));
+                Assert.Equal(6, Bubbles().Length);
+            }
+
+            Lab.Press("快捷问题1");
+            Lab.StepUntil(() => Bubbles().Last().Contains("请求地址"));
+            Assert.StartsWith("<b>AI助教</b>\n请先启动 MichelsonCentralServer.py 后端服务\n请求地址: http://127.0.0.1:5050/ask\n状态码: 0", Bubbles().Last());
+
+            Lab.Press("清空");
+            Assert.StartsWith("<b>AI助教</b>\n你好", Assert.Single(Bubbles()));
         }
 
         [Fact]
