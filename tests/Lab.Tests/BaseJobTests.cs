@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using TMPro;
 using UnityEngine;
@@ -34,7 +35,7 @@ namespace Lab.Tests
         private static void Near(double expected, double actual, double tolerance) =>
             Assert.InRange(actual, expected - tolerance, expected + tolerance);
 
-        private static float Number(string name) => float.Parse(Text(name).Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture);
+        private static float Number(string name) => float.Parse(Text(name).Split(' ')[0], CultureInfo.InvariantCulture);
 
         private static Vector2 Spot() => Lab.Get<RectTransform>("光斑组").anchoredPosition;
 
@@ -224,15 +225,16 @@ namespace Lab.Tests
         public void FineWheelCountsFringesFromZeroAndScoresBacklashAndReverseTurns()
         {
             Load();
-            // The fine knob switches the stage knob off and changes DFine by the wheel.
+            // The fine knob switches the stage knob off; its wheel counts as fine-tuning the fringes.
             Lab.Click("粗动旋钮");
             Lab.Click("细调旋钮");
             Assert.False(Active("放大镜窗口"));
             Assert.True(Active("干涉条纹"));
-            float centre = CentrePixel().r;
-            Lab.Scroll(2.5312f);
-            Assert.Equal(1f - centre, CentrePixel().r, 2);
+            Assert.True(HasError("基础操作-模式切换后条纹细调未完成"));
+            Lab.Scroll(0.1f);
+            Assert.False(HasError("基础操作-模式切换后条纹细调未完成"));
             Lab.Click("细调旋钮");
+            Assert.False(Active("干涉条纹"));
 
             Lab.Click("细调手轮");
             Assert.True(Active("条纹计数窗"));
