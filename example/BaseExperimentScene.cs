@@ -208,8 +208,9 @@ namespace Example
             lampControl.heightReference = axisReference.transform;
             lampControl.beamObject = beam;
 
-            // A unit screen: the handle's offset from its centre is the mask centre's offset in UV.
+            // A screen 2 wide and 1.5 high: the mask centre is the handle's place across it in UV.
             GameObject screen = SceneKit.Cube("观察屏", null, new Vector3(0f, 1f, 1.5f), 1f);
+            screen.transform.localScale = new Vector3(2f, 1.5f, 1f);
             ScreenMaskHandle mask = screen.AddComponent<ScreenMaskHandle>();
             mask.screenRenderer = screen.GetComponent<MeshRenderer>();
             mask.maskHandle = maskHandle.transform;

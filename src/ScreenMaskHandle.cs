@@ -35,11 +35,10 @@ public class ScreenMaskHandle : MonoBehaviour
         // 屏幕的世界缩放
         Vector3 screenScale = screenTransform.lossyScale;
 
-        // localPos 范围是 [-0.5, 0.5]，先转到 [0,1] 做 UV
-        // local.x / scaleX ∈ [-0.5, 0.5]，+0.5 变 [0,1]
-        float cx = localPos.x / screenScale.x + 0.5f;
-        // Example: a screen scaled 4 wide with the handle at local x = 1 gives cx = 0.75.
-        float cy = localPos.y / screenScale.y + 0.5f;
+        // localPos 范围是 [-0.5, 0.5]（InverseTransformPoint 已除去屏幕缩放），+0.5 变 [0,1] 做 UV
+        // Example: a screen scaled 4 wide with the handle 1 to the right of its centre gives cx = 0.75.
+        float cx = localPos.x + 0.5f;
+        float cy = localPos.y + 0.5f;
 
         Vector4 center = new Vector4(cx, cy, 0, 0);
         mat.SetVector(maskCenterProperty, center);

@@ -628,8 +628,8 @@ namespace Lab.Tests
             Load();
             Material screen = Lab.Get<MeshRenderer>("观察屏").material;
             Assert.Equal(0.5f, screen.GetVector("_MaskCenter").x, 4);
-            Assert.Equal(0.1f, screen.GetVector("_MaskCenter").y, 4);
-            Assert.Equal(0.15f, screen.GetFloat("_MaskRadius"), 4);
+            Assert.Equal(0.5f - 0.4f / 1.5f, screen.GetVector("_MaskCenter").y, 4);
+            Assert.Equal(0.075f, screen.GetFloat("_MaskRadius"), 4);
 
             Lab.Click("灯旋钮");
             Lab.Scroll(0.1f, 8);
