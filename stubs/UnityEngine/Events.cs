@@ -70,10 +70,7 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.EventSystems
 {
-    public class UIBehaviour : MonoBehaviour
-    {
-        public bool IsActive() => isActiveAndEnabled;
-    }
+    public class UIBehaviour : MonoBehaviour { }
 
     public class EventSystem : UIBehaviour
     {

@@ -23,8 +23,6 @@ namespace UnityEngine
             set => objectName = value;
         }
 
-        public int GetInstanceID() => instanceId;
-
         public static bool operator ==(Object a, Object b)
         {
             bool aNull = a is null || a.destroyed;

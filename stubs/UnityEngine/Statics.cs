@@ -147,7 +147,6 @@ namespace UnityEngine.SceneManagement
         internal int index;
 
         public string name => sceneName;
-        public int buildIndex => index;
         public bool IsValid() => handle != 0;
     }
 

@@ -45,10 +45,7 @@ namespace UnityEngine.UI
         public string text { get; set; } = "";
     }
 
-    public struct ColorBlock
-    {
-        public Color normalColor;
-    }
+    public struct ColorBlock { }
 
     public class Selectable : UIBehaviour
     {
