@@ -34,13 +34,14 @@ namespace Example
             // The CCD view looks at the observation screen; it is the main camera while it is on.
             Camera ccdCamera = SceneKit.Camera("CCD相机", new Vector3(0f, 1f, 0.5f), Vector3.zero, true);
 
-            /* ===================== top bar: mode, score, countdown (job 19) ===================== */
+            /* ===================== top bar: mode, score, countdown (job 19), way home ===================== */
 
             RectTransform modeBar = SceneKit.Ui("模式栏", canvas, new Vector2(-640f, 510f), new Vector2(640f, 50f));
             TextMeshProUGUI modeText = SceneKit.Label("模式", modeBar, "练习模式", new Vector2(-220f, 0f));
             TextMeshProUGUI infoText = SceneKit.Label("得分", modeBar, "", new Vector2(0f, 0f));
             // ModePanelUI finds this label by its name.
             SceneKit.Label("倒计时", modeBar, "", new Vector2(220f, 0f));
+            SceneKit.HomeButton(canvas, new Vector2(200f, 510f));
             TextMeshProUGUI practiceHint = SceneKit.Label("练习提示", canvas, "练习模式：实时显示得分，可随时查看提示", new Vector2(640f, 510f));
             TextMeshProUGUI examHint = SceneKit.Label("考试提示", canvas, "考试模式：限时完成，结束后查看成绩", new Vector2(640f, 510f));
 

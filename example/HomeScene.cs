@@ -22,7 +22,6 @@ namespace Example
             UIManager ui = SceneKit.Node("界面管理", canvas).AddComponent<UIManager>();
             SceneLoadController loader = SceneKit.Node("场景加载", canvas).AddComponent<SceneLoadController>();
             loader.innovationSceneName = "InnovationExperimentScene";
-            loader.basicSceneName = "基础实验";
 
             ui.loginPanel = BuildLoginPanel(canvas);
             ui.experimentSelectPanel = BuildExperimentSelectPanel(canvas, loader);
@@ -132,15 +131,7 @@ namespace Example
             SceneKit.Button("按序号跳转", strip, "跳转场景 1", new Vector2(0f, 60f))
                 .onClick.AddPersistentCall(jump, nameof(SceneJump.JumpToSceneByIndex), 1);
 
-            SceneKit.Button("返回基础实验", strip, "返回基础实验", new Vector2(0f, -60f))
-                .onClick.AddPersistentCall(loader, nameof(SceneLoadController.BackToBasicExperiment));
-
-            Button home = SceneKit.Button("返回主页", strip, "返回主页", new Vector2(0f, -180f));
-            BackToHomeButton back = home.gameObject.AddComponent<BackToHomeButton>();
-            back.homeSceneName = "开始";
-            home.onClick.AddPersistentCall(back, nameof(BackToHomeButton.BackToHome));
-
-            SceneKit.Button("退出实验", strip, "退出", new Vector2(0f, -300f))
+            SceneKit.Button("退出实验", strip, "退出", new Vector2(0f, -60f))
                 .onClick.AddPersistentCall(loader, nameof(SceneLoadController.QuitApplication));
         }
 

@@ -1,7 +1,7 @@
 // The innovation experiment "InnovationExperimentScene" as its scene file holds it: the optical
 // rail with two lenses and a Ronchi grating (one lens off the line), the alcohol lamp, the laser
 // with its switch and measurement window, the monitor that shows the backend's frames, the left
-// frame with the experiment buttons, and the full-screen panel. Art is a blank placeholder.
+// frame with the experiment buttons and the ways back, and the full-screen panel. Art is a blank placeholder.
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -71,6 +71,11 @@ namespace Example
             Button save = Button("保存结果", leftFrame.transform, "保存结果图", new Vector2(0f, -40f));
             Label("增益标签", leftFrame.transform, "增益", new Vector2(0f, -90f));
             Slider gain = Slider("增益", leftFrame.transform, new Vector2(0f, -120f), 0f, 1000f, 500f);
+            SceneLoadController loader = Node("场景加载", leftFrame.transform).AddComponent<SceneLoadController>();
+            loader.basicSceneName = "基础实验";
+            Button("返回基础实验", leftFrame.transform, "返回基础实验", new Vector2(0f, -300f))
+                .onClick.AddPersistentCall(loader, nameof(SceneLoadController.BackToBasicExperiment));
+            HomeButton(leftFrame.transform, new Vector2(0f, -360f));
 
             Image fullScreenPanel = Image("全屏面板", canvas, Vector2.zero, new Vector2(1920f, 1080f));
             Image fullScreenPicture = Image("全屏画面", fullScreenPanel.transform, new Vector2(0f, 60f), new Vector2(1800f, 600f));

@@ -89,6 +89,18 @@ namespace Example
             return button;
         }
 
+        /// <summary>
+        /// The "返回主页" button: its BackToHomeButton loads the home scene "开始".
+        /// </summary>
+        public static Button HomeButton(Transform parent, Vector2 position)
+        {
+            Button home = Button("返回主页", parent, "返回主页", position);
+            BackToHomeButton back = home.gameObject.AddComponent<BackToHomeButton>();
+            back.homeSceneName = "开始";
+            home.onClick.AddPersistentCall(back, nameof(BackToHomeButton.BackToHome));
+            return home;
+        }
+
         public static TMP_InputField Input(string name, Transform parent, Vector2 position)
         {
             Image image = Image(name, parent, position, new Vector2(180f, 40f));

@@ -111,7 +111,6 @@ namespace Lab.Tests
                 ("按名跳转", "InnovationExperimentScene"),
                 ("按序号跳转", "基础实验"),
                 ("创新实验", "InnovationExperimentScene"),
-                ("返回基础实验", "基础实验"),
             };
             foreach ((string button, string scene) in routes)
             {
@@ -120,13 +119,16 @@ namespace Lab.Tests
                 Lab.Click(button);
                 Assert.True(scene == SceneManager.GetActiveScene().name, button + " loaded " + SceneManager.GetActiveScene().name);
             }
+            Lab.Click("返回基础实验");
+            Assert.Equal("基础实验", SceneManager.GetActiveScene().name);
 
-            // Home again from a paused clock: the sign-in shows and works.
-            Lab.Load("开始");
-            Lab.Click("游客模式");
+            // Home from each experiment, once from a paused clock: the sign-in shows and works.
             Time.timeScale = 0f;
             Lab.Click("返回主页");
             Assert.Equal(1f, Time.timeScale);
+            Assert.Equal(new[] { "登录面板" }, ShownPanels());
+            Lab.Load("InnovationExperimentScene");
+            Lab.Click("返回主页");
             Assert.Equal(new[] { "登录面板" }, ShownPanels());
             Lab.Click("游客模式");
             Assert.Equal(new[] { "实验选择面板" }, ShownPanels());
