@@ -148,12 +148,6 @@ public class DataRecordingExamBridge : MonoBehaviour
         bool d0Written = d0Input != null && !string.IsNullOrWhiteSpace(d0Input.text);
         examScoreManager.RecordD0(d0Written);
 
-        // 基础操作最后 10 分：只按目标节点 20/40/60/80/100 宽松判断。
-        // 只要后台真实圈数接近目标圈数，并且填写的读数也接近后台真实读数，就可以拿分。
-        bool basicCheckPassed = IsBasicOperationLast10Passed();
-
-        examScoreManager.RecordRecordNodesCorrectOrder(basicCheckPassed);
-
         // Rows are sent in ascending targetN order whatever their order in the list; null rows are
         // skipped.
         foreach (var row in rows.OrderBy(r => r.targetN))
@@ -172,6 +166,12 @@ public class DataRecordingExamBridge : MonoBehaviour
                 CommitRowToExamSystem(row);
             }
         }
+
+        // 基础操作最后 10 分：只按目标节点 20/40/60/80/100 宽松判断。
+        // 只要后台真实圈数接近目标圈数，并且填写的读数也接近后台真实读数，就可以拿分。
+        bool basicCheckPassed = IsBasicOperationLast10Passed();
+
+        examScoreManager.RecordRecordNodesCorrectOrder(basicCheckPassed);
 
         SetHint("已提交到考试系统。基础操作最后10分：" + (basicCheckPassed ? "已达标" : "未达标"));
     }

@@ -36,7 +36,7 @@ public class ModePanelUI : MonoBehaviour
     public GameObject[] hideInPracticeObjects;
 
     /// <summary>
-    /// -1 while no exam timer runs.
+    /// -1 while no exam timer is started; running out keeps the start time.
     /// </summary>
     private float examStartTime = -1f;
     private bool examTimerRunning = false;
@@ -176,10 +176,10 @@ public class ModePanelUI : MonoBehaviour
         if (infoText != null)
             infoText.text = string.Empty;
 
-        // Before the timer starts, the full duration is shown.
+        // Before the timer starts, the full duration is shown; once it has run out, zero.
         if (!examTimerRunning)
         {
-            SetCountdownText(examDurationSeconds);
+            SetCountdownText(examStartTime < 0f ? examDurationSeconds : 0f);
             return;
         }
 

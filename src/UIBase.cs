@@ -20,15 +20,16 @@ public class UIBase : MonoBehaviour
     public virtual void Show()
     {
         // Coroutines cannot start on an inactive object, so the object is activated before the
-        // fade.
+        // fade. A fade-out still running is stopped, so it cannot hide the object again.
         gameObject.SetActive(true);
+        StopAllCoroutines();
         if (enableAnimation)
             StartCoroutine(FadeIn());
     }
 
     public virtual void Hide()
     {
-        if (enableAnimation)
+        if (enableAnimation && gameObject.activeInHierarchy)
             StartCoroutine(FadeOut());
         else
             gameObject.SetActive(false);

@@ -578,6 +578,8 @@ namespace UnityEngine
             return co;
         }
 
+        internal static void StopCoroutines(MonoBehaviour owner) => coroutines.RemoveAll(co => co.owner == owner);
+
         private static void Advance(Coroutine co)
         {
             try

@@ -193,6 +193,8 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine) => EngineHost.StartCoroutine(this, routine);
 
+        public void StopAllCoroutines() => EngineHost.StopCoroutines(this);
+
         public void Invoke(string methodName, float time) => EngineHost.ScheduleInvoke(this, methodName, time);
     }
 

@@ -332,6 +332,23 @@ namespace Lab.Tests
             Lab.Press("重置");
             Assert.Equal("记录面板已重置", Text("记录提示"));
             Assert.Equal("", Text("记录20"));
+
+            // Rows cleared by 重置 are filled back from the scorer before the basic check.
+            Load();
+            Lab.Press("记录按钮");
+            Lab.Click("细调手轮");
+            Lab.Press("N置零");
+            string[] readings = new string[5];
+            for (int i = 0; i < 5; i++)
+            {
+                Lab.Scroll(-0.1f, 103);
+                Lab.Press("确定");
+                readings[i] = Text("精细读数").Split(' ')[0];
+            }
+            Lab.Press("重置");
+            for (int i = 0; i < 5; i++) Type("记录" + (20 * i + 20), readings[i]);
+            Lab.Press("提交");
+            Assert.Equal("已提交到考试系统。基础操作最后10分：已达标", Text("记录提示"));
         }
 
         [Fact]
@@ -457,6 +474,9 @@ namespace Lab.Tests
             Load(WorkMode.Exam);
             Assert.Equal("考试模式", Text("模式"));
             Assert.Equal("10:00", Text("倒计时"));
+            // The countdown stays at zero once it has run out.
+            EngineHost.Step(36010);
+            Assert.Equal("00:00", Text("倒计时"));
         }
 
         [Fact]

@@ -153,6 +153,14 @@ namespace Lab.Tests
             Lab.Click("关闭原理");
             Assert.True(Shown("原理面板"));
             Assert.InRange(fade.alpha, 0.8f, 0.99f);
+
+            // Shown again while it fades out, it stays.
+            Lab.Click("实验原理");
+            EngineHost.Step(20);
+            Assert.True(Shown("原理面板"));
+            Assert.Equal(1f, fade.alpha);
+
+            Lab.Click("关闭原理");
             EngineHost.Step(20);
             Assert.False(Shown("原理面板"));
             Assert.Equal(0f, fade.alpha);
