@@ -306,7 +306,8 @@ public class AIAssistantBubbleUI : MonoBehaviour
             return;
         }
 
-        questionInput.text = "";
+        // While an answer is pending the question stays in the field, so it is not lost.
+        if (!isWaiting) questionInput.text = "";
         AskQuestion(question);
     }
 

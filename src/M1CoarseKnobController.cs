@@ -124,9 +124,8 @@ public class M1CoarseKnobController : MonoBehaviour, IPointerClickHandler
 
     void Update()
     {
-        if (!isActive) return;
-
-        float scroll = Input.GetAxisRaw("Mouse ScrollWheel");
+        // Only input waits for control; the smoothing runs on after it ends, up to the target.
+        float scroll = isActive ? Input.GetAxisRaw("Mouse ScrollWheel") : 0f;
         if (Mathf.Abs(scroll) > 0.0001f)
         {
             float delta = scroll * movePerScroll;
@@ -145,7 +144,7 @@ public class M1CoarseKnobController : MonoBehaviour, IPointerClickHandler
             RefreshAllByOffset();
         }
 
-        if (Input.GetKeyDown(KeyCode.Escape))
+        if (isActive && Input.GetKeyDown(KeyCode.Escape))
         {
             DeactivateControl();
         }

@@ -203,6 +203,8 @@ public class MichelsonUIHandler : MonoBehaviour
     {
         try
         {
+            // A link that failed is closed before it is replaced.
+            client?.Close();
             client = new TcpClient(ip, port);
             stream = client.GetStream();
             isConnected = true;
@@ -1181,6 +1183,9 @@ public class MichelsonUIHandler : MonoBehaviour
         if (fullScreenImage != null)
         {
             ConfigureFullScreenImageAspect();
+            // The sprite made from the frame by the last update is destroyed before a new one is
+            // made.
+            if (fullScreenImage.sprite != null && fullScreenImage.sprite.texture == texture) Destroy(fullScreenImage.sprite);
             fullScreenImage.sprite = null;
             // The rect uses the frame constants, so it depends on the texture still being
             // 1200×400. A new sprite is created on every update.

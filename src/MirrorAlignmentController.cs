@@ -187,7 +187,7 @@ public class MirrorAlignmentController : MonoBehaviour
                 ApplyOffsetToUI();
                 ApplyOffsetToInterference();
             }
-            else
+            else if (interfereUI != null)
             {
                 // 滚轮灵敏度
                 float wheelSensitivity = 0.08f;
@@ -199,8 +199,6 @@ public class MirrorAlignmentController : MonoBehaviour
                 // 应用到对应的轴
                 if (moveDirection.x != 0)
                 {
-                    // interfereUI is used without a null check in this branch, unlike
-                    // ApplyOffsetToInterference.
                     interfereUI.tiltX += value * (invertX ? -1 : 1);
                 }
                 if (moveDirection.y != 0)

@@ -113,7 +113,8 @@ public class SimpleFineKnobController : MonoBehaviour, IPointerClickHandler
         if (r == null)
             r = GetComponent<Renderer>();
 
-        knobRenderer = r;
+        if (r != null)
+            knobRenderer = r;
 
         if (knobRenderer != null)
             originalColor = knobRenderer.material.color;
