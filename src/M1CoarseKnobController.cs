@@ -124,7 +124,8 @@ public class M1CoarseKnobController : MonoBehaviour, IPointerClickHandler
 
     void Update()
     {
-        // Only input waits for control; the smoothing runs on after it ends, up to the target.
+        // The wheel and Escape are read only under control; the smoothing runs on to the target
+        // after control ends.
         float scroll = isActive ? Input.GetAxisRaw("Mouse ScrollWheel") : 0f;
         if (Mathf.Abs(scroll) > 0.0001f)
         {
