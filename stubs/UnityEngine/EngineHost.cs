@@ -430,7 +430,7 @@ namespace UnityEngine
                 }
                 else
                 {
-                    coroutines.RemoveAll(c => c.owner == mb);
+                    StopCoroutines(mb);
                     if (mb.onEnableSent) Disable(mb);
                 }
             }
@@ -521,7 +521,7 @@ namespace UnityEngine
         {
             if (c is MonoBehaviour mb)
             {
-                coroutines.RemoveAll(co => co.owner == mb);
+                StopCoroutines(mb);
                 if (mb.onEnableSent) Disable(mb);
                 if (mb.awoken) Send(mb, "OnDestroy");
             }
