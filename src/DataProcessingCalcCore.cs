@@ -109,8 +109,8 @@ public static class DataProcessingCalcCore
                 result.fittedD[i] = result.interceptA + result.slopeB * result.n[i];
                 result.residual[i] = result.d[i] - result.fittedD[i];
                 ssRes += result.residual[i] * result.residual[i];
-                double mean = result.d[i] - result.dMean;
-                ssTot += mean * mean;
+                double deviation = result.d[i] - result.dMean;
+                ssTot += deviation * deviation;
             }
             // All-equal readings leave ssTot near zero. R² is then reported as 1 instead of
             // dividing by zero.

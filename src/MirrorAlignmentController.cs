@@ -116,14 +116,14 @@ public class MirrorAlignmentController : MonoBehaviour
         if (ExperimentModeManager.Instance == null) return;
 
         // interferenceUI is read without a null check, so it must be assigned on the manager.
-        bool isInterfaceMode = ExperimentModeManager.Instance.interferenceUI.activeSelf;
+        bool isInterferenceMode = ExperimentModeManager.Instance.interferenceUI.activeSelf;
 
         if (selectedKnob == this)
         {
             selectedKnob = null;
             DeselectThis();
 
-            if (!isInterfaceMode)
+            if (!isInterferenceMode)
             {
                 ExperimentModeManager.Instance.HidePointMode();
             }
@@ -145,7 +145,7 @@ public class MirrorAlignmentController : MonoBehaviour
                 rend.material.color = highlightColor;
             }
 
-            if (!isInterfaceMode)
+            if (!isInterferenceMode)
             {
                 ExperimentModeManager.Instance.EnterPointMode();
             }

@@ -48,10 +48,10 @@ public class ScreenMaskHandle : MonoBehaviour
         float handleRadiusWorld = maskHandle.lossyScale.x;       // 假定句柄是球，只取 x
         // Only the x scale is used, so on a non-square screen the radius is correct horizontally
         // only.
-        float screenHalfScale = screenScale.x;
+        float screenScaleX = screenScale.x;
 
         // 关键：半径 = 世界半径 / 屏幕尺寸 * 0.5f
-        float radiusUV = (handleRadiusWorld / screenHalfScale) * 0.5f;
+        float radiusUV = (handleRadiusWorld / screenScaleX) * 0.5f;
 
         mat.SetFloat(maskRadiusProperty, radiusUV);
     }

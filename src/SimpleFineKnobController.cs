@@ -525,26 +525,26 @@ public class SimpleFineKnobController : MonoBehaviour, IPointerClickHandler
         float deltaFine = currentDFine - zeroDFine;
         float rawCount = deltaFine / dFinePerFringe;
 
-        int magnitude = 0;
+        int signedN = 0;
 
         // Truncates toward zero, so partial fringes are not counted. Example: 0.000025 /
         // 0.0000101248 ≈ 2.47 gives 2, and −2.47 gives −2.
         if (rawCount > 0f)
         {
-            magnitude = Mathf.FloorToInt(rawCount);
+            signedN = Mathf.FloorToInt(rawCount);
         }
         else if (rawCount < 0f)
         {
-            magnitude = -Mathf.FloorToInt(Mathf.Abs(rawCount));
+            signedN = -Mathf.FloorToInt(Mathf.Abs(rawCount));
         }
 
         // Flips which sign means "appear".
         if (!positiveDirectionMeansAppear)
         {
-            magnitude = -magnitude;
+            signedN = -signedN;
         }
 
-        currentSignedN = magnitude;
+        currentSignedN = signedN;
         UpdateNText();
     }
 
