@@ -724,7 +724,7 @@ public class AIAssistantBubbleUI : MonoBehaviour
         GameObject bubble = new GameObject("Bubble_" + role.ToString());
         bubble.transform.SetParent(parent, false);
 
-        RectTransform bubbleRect = bubble.AddComponent<RectTransform>();
+        bubble.AddComponent<RectTransform>();
 
         Image bubbleImage = bubble.AddComponent<Image>();
         // A new texture and sprite are built for each bubble from its role colour. The image
@@ -753,7 +753,7 @@ public class AIAssistantBubbleUI : MonoBehaviour
         GameObject textObject = new GameObject("BubbleText");
         textObject.transform.SetParent(bubble.transform, false);
 
-        RectTransform textRect = textObject.AddComponent<RectTransform>();
+        textObject.AddComponent<RectTransform>();
 
         TextMeshProUGUI text = textObject.AddComponent<TextMeshProUGUI>();
 

@@ -391,11 +391,9 @@ public class ExamScoreManager : MonoBehaviour
             return 0f;
         }
 
-        int[] nodes = readingScoreTargets;
-
         // Each target is looked up by targetN, so records with other targets are ignored and one
         // missing target only loses that cell. Five targets at 20 points each reach 100.
-        foreach (int target in nodes)
+        foreach (int target in readingScoreTargets)
         {
             ReadingNodeRecord node = data.readingNodes.FirstOrDefault(x => x.targetN == target);
             if (node == null)

@@ -270,8 +270,7 @@ public class M1CoarseKnobController : MonoBehaviour, IPointerClickHandler
 
         // Linear in the mm reading. At 40 mm: 0.0002 + (40 − 38) × 0.00005 = 0.0003. At 20 mm it
         // goes negative: −0.0007.
-        float coarseD = dAtTarget + (currentMm - targetMm) * dPerMm;
-        interfereUI.DCoarse = coarseD;
+        interfereUI.DCoarse = dAtTarget + (currentMm - targetMm) * dPerMm;
     }
 
     public float GetCurrentMm()

@@ -573,8 +573,7 @@ public class MichelsonUIHandler : MonoBehaviour
     /// </summary>
     public void SetMeasurementCenterHeight(float heightCm)
     {
-        float clampedHeightCm = Mathf.Clamp(heightCm, minMeasurementCenterHeightCm, maxMeasurementCenterHeightCm);
-        measurementCenterHeightCm = clampedHeightCm;
+        measurementCenterHeightCm = Mathf.Clamp(heightCm, minMeasurementCenterHeightCm, maxMeasurementCenterHeightCm);
         ApplyMeasurementHeightVisual();
         ResetAnalysisSequence();
         RefreshDisplay();
@@ -1173,7 +1172,7 @@ public class MichelsonUIHandler : MonoBehaviour
             return;
         }
 
-        float aspect = Mathf.Max(0.0001f, (float)displayTexture.width / (float)displayTexture.height);
+        float aspect = Mathf.Max(0.0001f, (float)displayTexture.width / displayTexture.height);
         ConfigureRawImageAspect(aspect);
         computerScreenRawImage.uvRect = new Rect(0f, 0f, 1f, 1f);
     }

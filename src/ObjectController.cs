@@ -62,8 +62,7 @@ public class ObjectController : MonoBehaviour
             // Scaling by deltaTime keeps speed frame-rate independent: 5 units per second at full
             // input.
             float moveDelta = verticalInput * moveSpeed * Time.deltaTime;
-            Vector3 newPos = transform.position + new Vector3(moveDelta, 0, 0);
-            transform.position = newPos;
+            transform.position += new Vector3(moveDelta, 0, 0);
         }
     }
 }

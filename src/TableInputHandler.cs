@@ -79,7 +79,7 @@ public class TableInputHandler : MonoBehaviour
             }
 
             // TryParse uses the current culture. The parsed value only decides whether to lock.
-            if (!float.TryParse(text, out float value))
+            if (!float.TryParse(text, out _))
             {
                 Debug.Log("输入不是有效数字");
                 FlashWarning();
