@@ -73,7 +73,7 @@ public class DataProcessingExamScorer : MonoBehaviour
             // Resolved again here because the manager may appear after Awake or OnEnable ran.
             ResolveExamScoreManager();
 
-            if (dInputs == null || dInputs.Length != 6)
+            if (dInputs == null || dInputs.Length != RawInputCount)
             {
                 Debug.LogError("dInputs 必须配置 6 个。");
                 return;
@@ -230,17 +230,17 @@ public class DataProcessingExamScorer : MonoBehaviour
         names[index++] = "第7空 实验波长";
         names[index++] = "第8空 误差公式中的实验波长";
         names[index++] = "第9空 相对误差";
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < RawInputCount; i++)
         {
             // index is already incremented when the label is built, so labels are 1-based and the
             // first reading is "第10空".
             names[index++] = string.Format("第{0}空 原始读数 d{1}", index, i);
         }
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < RawInputCount; i++)
         {
             names[index++] = string.Format("第{0}空 拟合值 dHat{1}", index, i);
         }
-        for (int i = 0; i < 6; i++)
+        for (int i = 0; i < RawInputCount; i++)
         {
             names[index++] = string.Format("第{0}空 残差 v{1}", index, i);
         }
@@ -311,9 +311,9 @@ public class DataProcessingExamScorer : MonoBehaviour
         values[index++] = Format(result.lambdaNm, "F2");
         values[index++] = Format(result.lambdaNm, "F2");
         values[index++] = Format(result.relativeErrorPercent, "F2");
-        for (int i = 0; i < 6; i++) values[index++] = Format(result.d[i], "F5");
-        for (int i = 0; i < 6; i++) values[index++] = Format(result.fittedD[i], "F5");
-        for (int i = 0; i < 6; i++) values[index++] = Format(result.residual[i], "F6");
+        for (int i = 0; i < RawInputCount; i++) values[index++] = Format(result.d[i], "F5");
+        for (int i = 0; i < RawInputCount; i++) values[index++] = Format(result.fittedD[i], "F5");
+        for (int i = 0; i < RawInputCount; i++) values[index++] = Format(result.residual[i], "F6");
         values[index++] = Format(result.rSquared, "F4");
         values[index++] = Format(result.residualStdS, "F6");
         values[index++] = Format(result.uAB, "F6");
@@ -337,9 +337,9 @@ public class DataProcessingExamScorer : MonoBehaviour
         values[index++] = result.lambdaNm;
         values[index++] = result.lambdaNm;
         values[index++] = result.relativeErrorPercent;
-        for (int i = 0; i < 6; i++) values[index++] = result.d[i];
-        for (int i = 0; i < 6; i++) values[index++] = result.fittedD[i];
-        for (int i = 0; i < 6; i++) values[index++] = result.residual[i];
+        for (int i = 0; i < RawInputCount; i++) values[index++] = result.d[i];
+        for (int i = 0; i < RawInputCount; i++) values[index++] = result.fittedD[i];
+        for (int i = 0; i < RawInputCount; i++) values[index++] = result.residual[i];
         values[index++] = result.rSquared;
         values[index++] = result.residualStdS;
         values[index++] = result.uAB;
@@ -367,9 +367,9 @@ public class DataProcessingExamScorer : MonoBehaviour
         values[index++] = 0.02;
         values[index++] = 0.02;
         values[index++] = 0.02;
-        for (int i = 0; i < 6; i++) values[index++] = 0.00005;
-        for (int i = 0; i < 6; i++) values[index++] = 0.00005;
-        for (int i = 0; i < 6; i++) values[index++] = 0.00001;
+        for (int i = 0; i < RawInputCount; i++) values[index++] = 0.00005;
+        for (int i = 0; i < RawInputCount; i++) values[index++] = 0.00005;
+        for (int i = 0; i < RawInputCount; i++) values[index++] = 0.00001;
         values[index++] = 0.0005;
         values[index++] = 0.00001;
         values[index++] = 0.00001;

@@ -70,10 +70,9 @@ public class MichelsonUIHandler : MonoBehaviour
 
     /// <summary>
     /// Exactly one RGB24 frame: 1200 × 400 pixels × 3 bytes = 1,440,000 bytes. ReceiveImage only
-    /// accepts a frame once this many bytes have arrived, so it must match IMG_WIDTH, IMG_HEIGHT
-    /// and the texture format.
+    /// accepts a frame once this many bytes have arrived, so it must match the texture format.
     /// </summary>
-    private int bufferSize = 1200 * 400 * 3; 
+    private int bufferSize = IMG_WIDTH * IMG_HEIGHT * 3; 
     private TcpClient client;
     private NetworkStream stream;
     private Texture2D texture;
