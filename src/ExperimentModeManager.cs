@@ -43,7 +43,7 @@ public class ExperimentModeManager : MonoBehaviour
             switchBtn.onClick.AddListener(ToggleMode);
         }
 
-        // 1. 进场瞬间直接纠偏位置
+        // 进场瞬间直接纠偏位置
         SyncPositionImmediately();
     }
 
@@ -123,7 +123,7 @@ public class ExperimentModeManager : MonoBehaviour
 
         if (isScreenMode)
         {
-            // 2. 只有“真的”调平时 (Offset接近0)，才记录准直完成
+            // 只有“真的”调平时 (Offset接近0)，才记录准直完成
             if (MirrorAlignmentController.currentTotalOffset.magnitude < 10f)
             {
                 ExamScoreManager scoreManager = GetScoreManager();

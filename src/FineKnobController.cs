@@ -137,7 +137,7 @@ public class FineKnobController : MonoBehaviour, IPointerClickHandler
         // movement.
         if (Mathf.Abs(wheel) > 0.0001f)
         {
-            // ✅ 只通过滚轮修改 DFine
+            // 只通过滚轮修改 DFine
             currentDFine += wheel * fineDPerScroll;
             // With the defaults, ±0.00005 at 0.000002 per unit allows 25 wheel units in each
             // direction from zero.
@@ -176,7 +176,7 @@ public class FineKnobController : MonoBehaviour, IPointerClickHandler
         }
     }
 
-    // ⭐ 供外部调用：将细调参数归零
+    // 供外部调用：将细调参数归零
     public void ResetFine()
     {
         // Both are zeroed, because the next wheel step builds on currentDFine, not on the UI
