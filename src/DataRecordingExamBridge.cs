@@ -122,8 +122,8 @@ public class DataRecordingExamBridge : MonoBehaviour
         nearestRow.trueReading = currentReading;
         nearestRow.stageStable = defaultStageStable;
 
-        // Each OK press resubmits the row, so recording the same target twice sends a second node
-        // for the same targetN to the scorer.
+        // Each OK press resubmits the row; the scorer keeps one node per targetN, so recording the
+        // same target again replaces the earlier node.
         CommitRowToExamSystem(nearestRow);
 
         SetHint($"已记录：目标 {nearestRow.targetN}，真实圈数 {currentN}，真实读数 {currentReading:F5}");

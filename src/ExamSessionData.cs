@@ -38,8 +38,8 @@ public class ExamSessionData
     [Header("过程读数")]
     public bool d0Recorded;
     /// <summary>
-    /// May hold several nodes with the same targetN, because every commit adds a node; consumers
-    /// match by targetN.
+    /// One node per targetN, as AddReadingNode overwrites a repeated target; consumers match by
+    /// targetN.
     /// </summary>
     public List<ReadingNodeRecord> readingNodes = new List<ReadingNodeRecord>();
     public bool overallStableReading = true;
